@@ -1,0 +1,6 @@
+namespace Solrevik.Core;
+
+/// <summary>
+/// The six states of the Secure Internet Access toggle.
+/// </summary>
+public enum NbState { Missing, Off, Connecting, Connected, NeedsLogin, Error }
