@@ -209,7 +209,7 @@ static class NetBirdClient
         if (!await WaitAsync(p, timeout))
         {
             try { p.Kill(); } catch (InvalidOperationException) { }
-            throw new TimeoutException("a NetBird nem válaszolt");
+            throw new System.TimeoutException("a NetBird nem válaszolt");
         }
         var text = await output;
         var code = p.ExitCode;

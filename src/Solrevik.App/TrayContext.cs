@@ -93,7 +93,7 @@ internal sealed class TrayContext : ApplicationContext
             NbState.NeedsLogin => "Bejelentkezés…",
             _ => "Bekapcsolás",
         };
-        nbToggle.Enabled = !nbBusy && s.State != NbState.NotInstalled;
+        nbToggle.Enabled = !nbBusy && s.State != NbState.Missing;
     }
 
     async Task ToggleNetBirdAsync()
