@@ -53,7 +53,7 @@ public static class Remote
 
     /// <summary>A Basic-auth-érték a Sunshine felhasználójával.</summary>
     public static string BasicAuth(string password) =>
-        Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(SunshineUser + ":" + password));
+        Convert.ToBase64String(Encoding.UTF8.GetBytes(SunshineUser + ":" + password));
 
     /// <summary>A Hub géplistája: azonosító nélküliek kihagyva, név szerint rendezve.</summary>
     public static IReadOnlyList<Peer> ParsePeers(JsonObject r)
