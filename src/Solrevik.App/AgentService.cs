@@ -143,9 +143,8 @@ sealed class AgentService : ServiceBase
                     {
                         var host = Environment.MachineName;
                         var os = System.Runtime.InteropServices.RuntimeInformation.OSDescription;
-                        var ver = version;
                         var nb = await NetBirdClient.StatusAsync();
-                        var body = Machine.Report(host, os, ver, nb);
+                        var body = Machine.Report(host, os, version, nb);
                         using var req = new HttpRequestMessage(HttpMethod.Post, "https://app.sellerix.example/api/machines/report")
                             { Content = JsonContent.Create(body) };
                         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -198,7 +197,7 @@ sealed class AgentService : ServiceBase
                     var r = await HubAsync(HttpMethod.Get, "/api/machines/wait?ms=25000");
                     foreach (var c in (r["commands"] as JsonArray ?? []).OfType<JsonObject>())
                         if (Remote.PairCommand(c) is { } pair)
-                            await SunshinePinAsync(pair.Item1, pair.Item2);
+                            await SunshinePinAsync(pair.Pin, pair.Name);
                 }
                 catch (Exception e) when (e is not OperationCanceledException)
                 {

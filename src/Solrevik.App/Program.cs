@@ -155,13 +155,13 @@ static class NetBirdClient
     public static async Task<NbStatus> StatusAsync()
     {
         var exe = Exe;
-        if (exe == null) return new NbStatus(NbState.Missing, "", "", 0, 0, "", "");
+        if (exe == null) return new NbStatus(NbState.Missing);
         try
         {
             var (_, output) = await RunAsync(exe, "status --json", TimeSpan.FromSeconds(8));
             return NetBird.ParseStatus(output);
         }
-        catch (Exception e) { return new NbStatus(NbState.Error, "", "", 0, 0, "", e.Message); }
+        catch (Exception e) { return new NbStatus(NbState.Error, Detail: e.Message); }
     }
 
     public static async Task DownAsync()
@@ -212,8 +212,7 @@ static class NetBirdClient
             throw new System.TimeoutException("a NetBird nem válaszolt");
         }
         var text = await output;
-        var code = p.ExitCode;
-        return (code, text.Length > 0 ? text : await error);
+        return (p.ExitCode, text.Length > 0 ? text : await error);
     }
 
     static async Task<bool> WaitAsync(Process p, TimeSpan timeout, CancellationToken cancel = default)

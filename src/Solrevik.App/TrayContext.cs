@@ -17,7 +17,7 @@ internal sealed class TrayContext : ApplicationContext
     readonly System.Windows.Forms.Timer watch;
 
     readonly ToolStripMenuItem nbItem, nbToggle;
-    NbStatus nb = new(NbState.Error, "", "", 0, 0, "", "");
+    NbStatus nb = new(NbState.Error);
     bool nbBusy;
 
     readonly ToolStripMenuItem remoteItem;
@@ -244,7 +244,7 @@ internal sealed class TrayContext : ApplicationContext
     static async Task<Version?> AgentVersionAsync()
     {
         // Rövid időkorlát, hogy a tálca ne akadjon meg – a következő ütemben újra próbálkozik.
-        try { return Version.Parse((string?)(await Pipe.AskAsync(new JsonObject { ["cmd"] = "status" }, timeoutMs: 800))["version"])!; }
+        try { return Version.Parse((string)(await Pipe.AskAsync(new JsonObject { ["cmd"] = "status" }, timeoutMs: 800))["version"]!); }
         catch { return null; }
     }
 

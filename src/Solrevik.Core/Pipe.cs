@@ -46,9 +46,8 @@ public static class Pipe
     public static async Task<JsonObject> AskAsync(JsonObject request, int timeoutMs = 2000, string name = Name)
     {
         using var cts = new CancellationTokenSource(timeoutMs);
-        var client = new System.IO.Pipes.NamedPipeClientStream(".", name,
+        await using var client = new System.IO.Pipes.NamedPipeClientStream(".", name,
             System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous);
-        await using var _ = client;
         await client.ConnectAsync(cts.Token);
         await using (var writer = new StreamWriter(client, leaveOpen: true))
             await writer.WriteLineAsync(request.ToJsonString().AsMemory(), cts.Token);

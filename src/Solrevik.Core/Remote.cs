@@ -81,7 +81,7 @@ public static class Remote
     {
         if ((string?)c["kind"] != "pair") return null;
         if ((string?)c["pin"] is not { Length: 4 } pin || !pin.All(char.IsAsciiDigit)) return null;
-        var name = ((string?)c["name"] ?? "Sellerix").Length > 60 ? ((string?)c["name"])![..60] : (string?)c["name"] ?? "Sellerix";
-        return (pin, name);
+        var name = (string?)c["name"] ?? "Sellerix";
+        return (pin, name.Length > 60 ? name[..60] : name);
     }
 }
