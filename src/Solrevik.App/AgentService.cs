@@ -230,7 +230,7 @@ sealed class AgentService : ServiceBase
         try
         {
             var password = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SunshineFile))!["password"];
-            using var req = new HttpRequestMessage(HttpMethod.Post, "https://localhost:47990/api/pin");
+            using var req = new HttpRequestMessage(HttpMethod.Post, Remote.SunshineApi + "/api/pin");
             req.Content = JsonContent.Create(new { pin, name });
             req.Headers.Authorization = new AuthenticationHeaderValue("Basic", Remote.BasicAuth(password));
             using var r = await sunshine.SendAsync(req, stop.Token);
@@ -257,7 +257,7 @@ sealed class AgentService : ServiceBase
             if (File.Exists(SunshineFile) && Remote.HasSettings(current)) return;
             var wanted = Remote.ApplySettings(current);
             var pw = Remote.NewPassword();
-            await RunAsync(exe, "--creds solrevik " + pw, SunshineDir);
+            await RunAsync(exe, $"--creds {Remote.SunshineUser} {pw}", SunshineDir);
             Directory.CreateDirectory(Path.GetDirectoryName(conf)!);
             File.WriteAllText(conf, wanted);
             SaveMachine(machine); // a védett állapotkönyvtár létrehozása
@@ -327,7 +327,7 @@ sealed class AgentService : ServiceBase
                 System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null),
             System.IO.Pipes.PipeAccessRights.ReadWrite,
             System.Security.AccessControl.AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create("solrevik-agent",
+        return NamedPipeServerStreamAcl.Create(Pipe.Name,
             PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, sec);
     }
 

@@ -120,7 +120,7 @@ sealed class MainForm : Form
         if (registering || web.CoreWebView2 == null || !web.Source.AbsoluteUri.StartsWith(Home, StringComparison.Ordinal)) return;
         try
         {
-            var who = await Pipe.AskAsync(new JsonObject { ["cmd"] = "machine" }, 1500, "solrevik-agent");
+            var who = await Pipe.AskAsync(new JsonObject { ["cmd"] = "machine" }, 1500, Pipe.Name);
             // a szolgáltatás válaszából: regisztrált-e, és melyik gépként
             if (who["registered"]?.GetValue<bool>() == true || who["machineId"]?.GetValue<string>() is not { } mid) return;
             machineId = mid;
@@ -137,7 +137,7 @@ sealed class MainForm : Form
         if (!source.StartsWith(Home, StringComparison.Ordinal)) return;
         registering = false;
         if (machineId is not { } mid || Machine.TokenFromMessage(json, mid) is not { } token) return;
-        try { await Pipe.AskAsync(new JsonObject { ["cmd"] = "register", ["token"] = token }, 3000, "solrevik-agent"); }
+        try { await Pipe.AskAsync(new JsonObject { ["cmd"] = "register", ["token"] = token }, 3000, Pipe.Name); }
         catch (Exception) { /* a szolgáltatás nincs fent */ }
     }
 

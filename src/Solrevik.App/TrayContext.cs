@@ -56,7 +56,7 @@ internal sealed class TrayContext : ApplicationContext
 
         // Más folyamatból is felhívható.
         var ui = SynchronizationContext.Current!;
-        ThreadPool.RegisterWaitForSingleObject(show, (_, _) => ui.Post(_ => ShowMain(), null), null, -1, executeOnlyOnce: false);
+        ThreadPool.RegisterWaitForSingleObject(show, (_, _) => ui.Post(_ => ShowMain(), null), null, Timeout.Infinite, executeOnlyOnce: false);
 
         // Percenként: ha a háttérszolgáltatás újabb verziójú, az app újraindul az új verzióval.
         watch = new System.Windows.Forms.Timer { Interval = 60000 };
