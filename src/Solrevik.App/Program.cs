@@ -21,10 +21,10 @@ static class Program
         // interaktív menet: munkamenetenként egy felület (Local\ mutex);
         // frissítés után ~15 s-ig vár, amíg a régi példány kilép
         using var mine = new Mutex(false, "Local\\SolrevikUI");
-        var alive = false;
-        try { alive = mine.WaitOne(args.Contains("--after-update") ? 15000 : 0); }
-        catch (AbandonedMutexException) { alive = true; }
-        if (!alive)
+        var owned = false;
+        try { owned = mine.WaitOne(args.Contains("--after-update") ? 15000 : 0); }
+        catch (AbandonedMutexException) { owned = true; }
+        if (!owned)
         {
             // már fut egy példány — annak az ablakát hozzuk elő
             try { EventWaitHandle.OpenExisting("Local\\SolrevikShow").Set(); } catch (WaitHandleCannotBeOpenedException) { }

@@ -1,6 +1,6 @@
 namespace Solrevik.Core;
 
 /// <summary>
-/// The six states of the Secure Internet Access toggle.
+/// A céges hálózat (NetBird) kapcsolójának hat állapota.
 /// </summary>
 public enum NbState { Missing, Off, Connecting, Connected, NeedsLogin, Error }
